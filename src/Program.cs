@@ -1,6 +1,7 @@
 using Microsoft.Win32;
 using System;
 using System.ComponentModel;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -18,7 +19,7 @@ namespace EspOnline
         }
         static void DownloadAndExtracESPOnline()
         {
-            string ESPOnlineLink = "https://cdn.vendor.example/esponline/download/9.3.0.5/ESPOnlineSetup.zip"; 
+            string ESPOnlineLink = ConfigurationManager.AppSettings["ESPOnlineLink"];
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             string ESPOnlinePath = CheckRegistory();
             if (ESPOnlinePath != "")
