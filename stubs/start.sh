@@ -24,7 +24,6 @@ python3 -m http.server "$PORT" --bind 127.0.0.1 --directory "$work/www" >/dev/nu
 server=$!
 until (exec 3<>"/dev/tcp/127.0.0.1/$PORT") 2>/dev/null; do sleep 0.1; done
 
-mkdir -p "$work/registry/LocalMachine"
 if [ -n "$1" ]; then
     key="$work/registry/LocalMachine/software/zaldetia/esponline/9.3"
     mkdir -p "$key"
