@@ -63,6 +63,11 @@ namespace EspOnline
         }
         static void wc_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            if (e.Cancelled || e.Error != null)
+            {
+                Console.WriteLine(Environment.NewLine + "Download failed");
+                return;
+            }
             string ESPOnlinePath = CheckRegistory();
             ZipFile.ExtractToDirectory(ESPOnlinePath + "\\ESPOnlineSetup.zip", ESPOnlinePath);
             StartEspOnlineSetup(ESPOnlinePath + "\\ESPOnlineSetup.exe");

@@ -4,7 +4,7 @@
 #   under the same path as the ESPOnlineLink in src/App.config;
 # - the Windows registry: Mono's own, placed with MONO_REGISTRY_PATH, holding the install folder
 #   FOLDER (no entry when FOLDER is not given).
-# Usage: bash stubs/start.sh [FOLDER]
+# Usage: bash stubs/start.sh [FOLDER]   (with NO_SETUP=1 the server has no setup zip: the download fails)
 set -e
 cd "$(dirname "$0")/.."
 PORT=${PORT:-8765}
@@ -19,7 +19,7 @@ link=$(sed -n 's/.*key="ESPOnlineLink" value="\([^"]*\)".*/\1/p' src/App.config)
 path=${link#*://*/}
 mkdir -p "$work/www/$(dirname "$path")"
 cp stubs/bin/Release/net48/ESPOnlineSetup.exe "$work/"
-(cd "$work" && python3 -m zipfile -c "www/$path" ESPOnlineSetup.exe)
+[ -n "$NO_SETUP" ] || (cd "$work" && python3 -m zipfile -c "www/$path" ESPOnlineSetup.exe)
 python3 -m http.server "$PORT" --bind 127.0.0.1 --directory "$work/www" >/dev/null 2>&1 &
 server=$!
 until (exec 3<>"/dev/tcp/127.0.0.1/$PORT") 2>/dev/null; do sleep 0.1; done
