@@ -82,8 +82,9 @@ namespace EspOnline
                 processStartInfo.FileName = file;
                 Process.Start(processStartInfo);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Console.WriteLine(Environment.NewLine + "Setup could not be started: " + ex.Message);
             }            
         }
 
@@ -105,7 +106,11 @@ namespace EspOnline
                     RegistryKey registryKey = key.OpenSubKey(subkey);
                     if (registryKey.GetValue("ESPOnlineFolder") != null)
                         ESPOnlinePath = registryKey.GetValue("ESPOnlineFolder").ToString();
+                    registryKey.Close();
                 }
+                key.Close();
+                if (key32 != null)
+                    key32.Close();
 
                 return ESPOnlinePath;
             }
@@ -120,7 +125,9 @@ namespace EspOnline
 
                     if (registryKey.GetValue("ESPOnlineFolder") != null)
                         ESPOnlinePath64 = registryKey.GetValue("ESPOnlineFolder").ToString();
+                    registryKey.Close();
                 }
+                key32.Close();
                 return ESPOnlinePath64;
             }
 
