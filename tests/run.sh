@@ -25,7 +25,7 @@ out=$(bash stubs/start.sh "$folder" < <(sleep 60 2>/dev/null) 2>&1)
 check "second run: the setup starts again" has "ESPOnline setup started"
 check "second run: the old setup exe is replaced" cmp -s "$folder/ESPOnlineSetup.exe" "$setup"
 
-# The program then waits on Enter, which comes once the message shows.
+# A failed download leaves the program waiting on Enter, which comes once the message shows.
 NO_SETUP=1 bash stubs/start.sh "$folder" > "$tmp/out" 2>&1 < <(for i in {1..300}; do
     grep -qs "Download failed" "$tmp/out" && break; sleep 0.1; done; echo)
 out=$(<"$tmp/out")
