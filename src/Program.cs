@@ -91,7 +91,7 @@ namespace EspOnline
         private static string CheckRegistory()
         {
             string ESPOnlinePath = string.Empty;
-            string ESPOnlinePath64 = string.Empty;
+            string ESPOnlinePath32 = string.Empty;
 
             RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
             key = key.OpenSubKey(@"SOFTWARE\\ZALDETIA\\ESPOnline");
@@ -117,18 +117,18 @@ namespace EspOnline
             else
             {
                 if (key32 == null)
-                    return ESPOnlinePath64;
+                    return ESPOnlinePath32;
 
                 foreach (var subkey in key32.GetSubKeyNames())
                 {
                     RegistryKey registryKey = key32.OpenSubKey(subkey);
 
                     if (registryKey.GetValue("ESPOnlineFolder") != null)
-                        ESPOnlinePath64 = registryKey.GetValue("ESPOnlineFolder").ToString();
+                        ESPOnlinePath32 = registryKey.GetValue("ESPOnlineFolder").ToString();
                     registryKey.Close();
                 }
                 key32.Close();
-                return ESPOnlinePath64;
+                return ESPOnlinePath32;
             }
 
         }
