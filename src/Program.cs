@@ -94,10 +94,10 @@ namespace EspOnline
             string ESPOnlinePath32 = string.Empty;
 
             RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-            key = key.OpenSubKey(@"SOFTWARE\\ZALDETIA\\ESPOnline");
+            key = key.OpenSubKey(@"SOFTWARE\ZALDETIA\ESPOnline");
 
             RegistryKey key32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-            key32 = key32.OpenSubKey(@"SOFTWARE\\ZALDETIA\\ESPOnline");
+            key32 = key32.OpenSubKey(@"SOFTWARE\ZALDETIA\ESPOnline");
 
             if (key != null)
             {
