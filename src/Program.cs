@@ -35,7 +35,7 @@ namespace EspOnline
                 Console.WriteLine("Registry entry not found");
             }
         }
-        static void DoWork(string extractPath, string zipPath)
+        static void DoWork(string extractPath, string zipLink)
         {
             string setupFile = extractPath + "\\ESPOnlineSetup.exe";
             string setupZipFile = extractPath + "\\ESPOnlineSetup.zip";
@@ -53,7 +53,7 @@ namespace EspOnline
             {
                 wc.DownloadProgressChanged += wc_DownloadProgressChanged;
                 wc.DownloadFileCompleted += wc_DownloadFileCompleted;
-                wc.DownloadFileAsync(new Uri(zipPath), extractPath + "\\ESPOnlineSetup.zip");
+                wc.DownloadFileAsync(new Uri(zipLink), extractPath + "\\ESPOnlineSetup.zip");
             }
         }
         static void wc_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
