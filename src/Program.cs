@@ -53,7 +53,7 @@ namespace EspOnline
             {
                 wc.DownloadProgressChanged += wc_DownloadProgressChanged;
                 wc.DownloadFileCompleted += wc_DownloadFileCompleted;
-                wc.DownloadFileAsync(new Uri(zipLink), extractPath + "\\ESPOnlineSetup.zip");
+                wc.DownloadFileAsync(new Uri(zipLink), setupZipFile);
             }
         }
         static void wc_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
